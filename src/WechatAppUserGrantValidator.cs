@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Identity;
+using IdentityUser = Volo.Abp.Identity.IdentityUser;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
